@@ -24,7 +24,7 @@ namespace QuaraLor.OneShot3D
         {
             byte[] bytes = null;
             PixelFormat pixelFormat;
-            int width, height;
+            int width, height, stride;
             using (var fs = new MemoryStream(fileData))
             {
                 using (var image = new Bitmap(fs))
@@ -33,6 +33,7 @@ namespace QuaraLor.OneShot3D
                     height = image.Height;
                     pixelFormat = image.PixelFormat;
                     BitmapData data = image.LockBits(new Rectangle(Point.Empty, image.Size), ImageLockMode.ReadOnly, image.PixelFormat);
+                    stride = data.Stride;
                     bytes = new byte[data.Stride * image.Height];
                     Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
                     image.UnlockBits(data);
@@ -48,9 +49,10 @@ namespace QuaraLor.OneShot3D
             int pxlCount = width * height;
             for (int pxl = 0; pxl < pxlCount; ++pxl)
             {
-                imageData[pxl * outputChannel + 0] = bytes[pxl * inputChannel + 0];
-                imageData[pxl * outputChannel + 1] = bytes[pxl * inputChannel + 1];
-                imageData[pxl * outputChannel + 2] = bytes[pxl * inputChannel + 2];
+                int src = pxl / width * stride + pxl % width * inputChannel;
+                imageData[pxl * outputChannel + 0] = bytes[src + 0];
+                imageData[pxl * outputChannel + 1] = bytes[src + 1];
+                imageData[pxl * outputChannel + 2] = bytes[src + 2];
             }
         }
 
@@ -59,13 +61,14 @@ namespace QuaraLor.OneShot3D
             var image = new Bitmap(width, height);
             BitmapData data = image.LockBits(new Rectangle(Point.Empty, image.Size), ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-            byte[] bytes = new byte[data.Width * image.Height * channel];
+            byte[] bytes = new byte[data.Stride * image.Height];
             int pxlCount = width * height;
             for (int pxl = 0; pxl < pxlCount; pxl++)
             {
-                bytes[pxl * 3] = imageData[pxl];
-                bytes[pxl * 3 + 1] = imageData[pxl];
-                bytes[pxl * 3 + 2] = imageData[pxl];
+                int dst = pxl / width * data.Stride + pxl % width * 3;
+                bytes[dst] = imageData[pxl];
+                bytes[dst + 1] = imageData[pxl];
+                bytes[dst + 2] = imageData[pxl];
             }
             Marshal.Copy(bytes, 0, data.Scan0, bytes.Length);
             image.UnlockBits(data);
