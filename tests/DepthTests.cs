@@ -92,6 +92,16 @@ namespace QuaraLorOneShot3D.Tests
         }
 
         [Theory]
+        [InlineData(new[] { 1, 1, 60, 100 })]
+        [InlineData(new[] { 1, 60, 100, 1 })]
+        [InlineData(new[] { 1, 60, 100 })]
+        [InlineData(new[] { 60, 100, 1 })]
+        public void GetHWFromShapeReadsEachOutputLayout(int[] shape)
+        {
+            Assert.Equal((60, 100), DPTImageProcessor.GetHWFromShape(shape));
+        }
+
+        [Theory]
         [InlineData(300, 400, false, 500, 750)] // portrait
         [InlineData(800, 480, true, 100, 60)]   // DPRAW: an eighth of each side
         public void DepthEstimateResizesPortraitAndDpraw(int w, int h, bool isDPRAW, int expectedW, int expectedH)

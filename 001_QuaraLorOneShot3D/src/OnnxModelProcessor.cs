@@ -38,7 +38,7 @@ namespace QuaraLor.OneShot3D
             }
             using (Stream stream = assembly.GetManifestResourceStream(resourceName))
             {
-                SessionOptions sessionOptions = new SessionOptions();
+                using SessionOptions sessionOptions = new SessionOptions();
                 if (inferenceParameter.ExecutionProviders == ExecutionProviders.CPU)
                 {
                     sessionOptions.AppendExecutionProvider_CPU(1);
@@ -93,7 +93,7 @@ namespace QuaraLor.OneShot3D
             Tensor<float> input = new DenseTensor<float>(inputData, this.session.InputMetadata.First().Value.Dimensions);
             List<NamedOnnxValue> container = new List<NamedOnnxValue>();
             container.Add(NamedOnnxValue.CreateFromTensor<float>("image", input));
-            var results = this.session.Run(container);
+            using var results = this.session.Run(container);
             outputData = results.First().AsEnumerable<float>().ToArray();
             GetOutputFormat();
         }

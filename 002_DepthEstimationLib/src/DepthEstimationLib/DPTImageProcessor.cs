@@ -455,8 +455,8 @@ namespace DepthEstimationLib
 
         public static (int h, int w) GetHWFromShape(IReadOnlyList<int> shape)
         {
-            if (shape.Count == 4) return (shape[2], shape[3]);  // [1,1,H,W] or [1,H,W,1]
-            if (shape.Count == 3) return (shape[1], shape[2]);  // [1,H,W] or [H,W,1]
+            if (shape.Count == 4) return shape[1] == 1 ? (shape[2], shape[3]) : (shape[1], shape[2]);  // [1,1,H,W] or [1,H,W,1]
+            if (shape.Count == 3) return shape[0] == 1 ? (shape[1], shape[2]) : (shape[0], shape[1]);  // [1,H,W] or [H,W,1]
             if (shape.Count == 2) return (shape[0], shape[1]);
             throw new InvalidOperationException("Unsupported output shape: [" + string.Join(",", shape) + "]");
         }

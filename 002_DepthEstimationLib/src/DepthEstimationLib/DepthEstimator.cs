@@ -161,7 +161,7 @@ namespace DepthEstimationLib
 
                     // Execute inference
                     Raise("Estimate depth.");
-                    var result = MeasureExecutionTime("Depth estimation", () => _session.Run(inputs));
+                    using var result = MeasureExecutionTime("Depth estimation", () => _session.Run(inputs));
 
                     // Retrieve the output tensor matching _outputName
                     var outVal =
