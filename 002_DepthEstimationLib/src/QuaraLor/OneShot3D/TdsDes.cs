@@ -24,26 +24,26 @@ namespace QuaraLor.OneShot3D
 
         private static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
         {
-            string DLL_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dllName = new AssemblyName(args.Name).Name + ".dll";
-            string p = Path.Combine(DLL_PATH, dllName);
-            return File.Exists(p) ? Assembly.LoadFrom(p) : null;
+            string dllPath = Path.Combine(folderPath, dllName);
+            return File.Exists(dllPath) ? Assembly.LoadFrom(dllPath) : null;
         }
 
         private static byte[] ResizeJpeg(byte[] jpegBytes, bool isDPRAW)
         {
             using (MemoryStream ms = new MemoryStream(jpegBytes))
-            using (Bitmap entireWithoutAir = new Bitmap(ms))
+            using (Bitmap original = new Bitmap(ms))
             {
                 int w, h;
                 if (isDPRAW)
                 {
-                    w = (int)(entireWithoutAir.Width / 8.0);
-                    h = (int)(entireWithoutAir.Height / 8.0);
+                    w = (int)(original.Width / 8.0);
+                    h = (int)(original.Height / 8.0);
                 }
                 else
                 {
-                    if (entireWithoutAir.Width > entireWithoutAir.Height)
+                    if (original.Width > original.Height)
                     {
                         w = 750;
                         h = 500;
@@ -59,7 +59,7 @@ namespace QuaraLor.OneShot3D
                 using (Graphics g = Graphics.FromImage(resized))
                 {
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(entireWithoutAir, 0, 0, w, h);
+                    g.DrawImage(original, 0, 0, w, h);
 
                     using (MemoryStream output = new MemoryStream())
                     {
