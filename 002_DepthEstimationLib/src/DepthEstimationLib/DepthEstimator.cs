@@ -122,7 +122,7 @@ namespace DepthEstimationLib
                 {
                     int inputH = bmp.Height;
                     int inputW = bmp.Width;
-                    int H = 384, W = 384;
+                    int H = DptH, W = DptW;
                     float[] resizedData = new float[0];
 
                     // Step 1: read pixels [0,1] as RGB (H,W,3).
