@@ -36,19 +36,16 @@ namespace QuaraLor.OneShot3D
                     byteArray = memoryStream.ToArray();
                 }
             }
-            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using SessionOptions sessionOptions = new SessionOptions();
+            if (inferenceParameter.ExecutionProviders == ExecutionProviders.CPU)
             {
-                using SessionOptions sessionOptions = new SessionOptions();
-                if (inferenceParameter.ExecutionProviders == ExecutionProviders.CPU)
-                {
-                    sessionOptions.AppendExecutionProvider_CPU(1);
-                    session = new InferenceSession(byteArray, sessionOptions);
-                }
-                else
-                {
-                    sessionOptions.AppendExecutionProvider_DML(0);
-                    session = new InferenceSession(byteArray, sessionOptions);
-                }
+                sessionOptions.AppendExecutionProvider_CPU(1);
+                session = new InferenceSession(byteArray, sessionOptions);
+            }
+            else
+            {
+                sessionOptions.AppendExecutionProvider_DML(0);
+                session = new InferenceSession(byteArray, sessionOptions);
             }
             GetInputFormat();
         }

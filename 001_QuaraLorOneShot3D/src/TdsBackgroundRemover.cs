@@ -58,7 +58,6 @@ namespace QuaraLor.OneShot3D
         {
             try
             {
-                int retSize;
                 byte[] jpegImageData = new byte[jpegImageSize];
                 Marshal.Copy(jpegImage, jpegImageData, 0, (int)jpegImageSize);
 
@@ -67,8 +66,7 @@ namespace QuaraLor.OneShot3D
                 tdsProcessor.BackgroundRemove(jpegImageData, out resizedImage, out removedImageWidth);
 
                 Marshal.Copy(resizedImage, 0, removedImage, resizedImage.Length);
-                retSize = resizedImage.Length;
-                return retSize;
+                return resizedImage.Length;
             }
             catch (OutOfMemoryException)
             {

@@ -120,12 +120,11 @@ namespace DepthEstimationLib
                     H = dims[1]; W = dims[2];
                     hw = new float[H * W];
 
-                    int pix = 1;
                     for (int h = 0; h < H; h++)
                     {
                         for (int w = 0; w < W; w++)
                         {
-                            hw[h * W + w] = buf[((h * W + w) * pix)];
+                            hw[h * W + w] = buf[h * W + w];
                         }
                     }
                     return;
@@ -331,8 +330,8 @@ namespace DepthEstimationLib
             int targetW = 384, int targetH = 384, int multiple = 32)
         {
             // Minimalスケール
-            float scaleH = (float)targetH / (float)srcH;
-            float scaleW = (float)targetW / (float)srcW;
+            float scaleH = (float)targetH / srcH;
+            float scaleW = (float)targetW / srcW;
             if (MathF.Abs(1f - scaleW) < MathF.Abs(1f - scaleH)) scaleH = scaleW; else scaleW = scaleH;
 
             // 倍数に丸め

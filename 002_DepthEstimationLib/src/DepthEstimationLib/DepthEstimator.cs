@@ -123,7 +123,7 @@ namespace DepthEstimationLib
                     int inputH = bmp.Height;
                     int inputW = bmp.Width;
                     int H = DptH, W = DptW;
-                    float[] resizedData = new float[0];
+                    float[] resizedData;
 
                     // Step 1: read pixels [0,1] as RGB (H,W,3).
                     var rawBuf = new float[inputH * inputW * 3];

@@ -99,7 +99,7 @@ namespace QuaraLor.OneShot3D
         {
             try
             {
-                byte[] jpegImageBytes = new byte[(int)jpegImageSize];
+                byte[] jpegImageBytes = new byte[jpegImageSize];
                 Marshal.Copy(jpegImage, jpegImageBytes, 0, (int)jpegImageSize);
                 TdsDes prc = new TdsDes();
                 ushort[] depthImageUshorts;
